@@ -33,9 +33,10 @@ namespace Utilities.Time
       {
         lock (_eventLock)
         {
+          // Each event disposes itself through Expire once its thread ends.
           foreach (ScheduledEvent e in _events)
           {
-            e.Dispose();
+            e.Cancel();
           }
           _events.Clear();
         }
@@ -184,6 +185,11 @@ namespace Utilities.Time
                        // is not changed mid-step.
                        lock (_syncLock)
                        {
+                         // A cancel that came between two sleeps is not seen by SleepUntil.
+                         if (_remaining == 0)
+                         {
+                           break;
+                         }
                          _action();
                          if (_count != Infinite)
                          {
