@@ -156,6 +156,8 @@ namespace Utilities.Time
                             DateTime startTime,
                             byte count = 0)
       {
+        // Compared with UtcNow below, so a local start time is converted as SleepUntil does.
+        startTime = startTime.ToUniversalTime();
         // A non-positive step with repeats and a start not in the future is rejected, because the
         // catch-up loop below could never move _eventTime past now.
         if (period <= TimeSpan.Zero &&
