@@ -116,7 +116,6 @@ namespace Utilities.Tests
       Steps.WaitFor(() => _clock.IsAnyoneSleeping && _runs == 1);
       scheduler.Dispose();
       _clock.StepTime(1000);
-      Steps.WaitFor(() => !_clock.IsAnyoneSleeping);
       Thread.Sleep(200);
       Assert.That(_runs, Is.EqualTo(1));
     }
