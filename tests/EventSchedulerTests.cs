@@ -121,10 +121,12 @@ namespace Utilities.Tests
     }
 
     [Test]
-    public void RepeatsWithoutPeriodFromNowAreRefused()
+    public void RepeatsWithoutPeriodAreRefused()
     {
       Assert.Throws<ArgumentOutOfRangeException>(
         () => _scheduler.Register(Run, TimeSpan.Zero, 2));
+      Assert.Throws<ArgumentOutOfRangeException>(
+        () => _scheduler.Register(Run, TimeSpan.Zero, _clock.UtcNow.AddSeconds(1), 2));
     }
   }
 }

@@ -53,7 +53,7 @@ namespace Utilities.Time
     }
 
     /// <summary>
-    /// Starts now, so period must be positive unless count is 1. Count 0 repeats without limit.
+    /// Starts now. Period must be positive unless count is 1. Count 0 repeats without limit.
     /// </summary>
     public uint Register(Action action,
                          TimeSpan period,
@@ -158,15 +158,13 @@ namespace Utilities.Time
       {
         // Compared with UtcNow below, so a local start time is converted as SleepUntil does.
         startTime = startTime.ToUniversalTime();
-        // A non-positive step with repeats and a start not in the future is rejected, because the
-        // catch-up loop below could never move _eventTime past now.
-        if (period <= TimeSpan.Zero &&
-            count != 1 && _time.UtcNow.CompareTo(startTime) >= 0)
+        // A non-positive step with repeats is rejected, because the catch-up loop below could never
+        // move _eventTime past now.
+        if (period <= TimeSpan.Zero && count != 1)
         {
           throw new ArgumentOutOfRangeException("period",
                                                     "period must be greater " +
-                                                    "than zero if count != 1 and " +
-                                                    "startTime isn't in the future.");
+                                                    "than zero if count != 1.");
         }
         _action = action;
         _period = period;
