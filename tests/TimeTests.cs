@@ -122,7 +122,13 @@ namespace Utilities.Tests
     [Test]
     public void DisposedClockIsReplacedBySystemClock()
     {
+      bool? slept = null;
+      var sleeper = new Thread(() => slept = Time.Time.Source.Sleep(1000));
+      sleeper.Start();
+      Steps.WaitFor(() => _clock.IsAnyoneSleeping);
       _clock.Dispose();
+      Assert.That(sleeper.Join(5000), Is.True);
+      Assert.That(slept, Is.False);
       Assert.That(Time.Time.ReferenceTime, Is.InstanceOf<SystemReferenceTime>());
     }
 

@@ -7,7 +7,7 @@ namespace Utilities.Time
 {
   /// <summary>
   /// Manual clock for tests. Time moves only via SetDateTime or StepTime, and sleepers wake only on
-  /// a step.
+  /// a step, or as cancelled on Dispose.
   /// </summary>
   public sealed class TestReferenceTime : ReferenceTime, IDisposable
   {
@@ -48,9 +48,10 @@ namespace Utilities.Time
     {
       lock (_sleeperLock)
       {
+        // Each sleeper wakes as cancelled and is disposed by its own thread, in Sleep.
         foreach (var sleeper in _sleepers)
         {
-          sleeper.Dispose();
+          sleeper.Cancel();
         }
         _sleepers.Clear();
       }
@@ -82,7 +83,10 @@ namespace Utilities.Time
                                               "millisecondsIncrement " +
                                               "must be >= 0");
       }
-      _utcNow = _utcNow.Add(TimeSpan.FromMilliseconds(millisecondIncrement));
+      lock (_dateLock)
+      {
+        _utcNow = _utcNow.Add(TimeSpan.FromMilliseconds(millisecondIncrement));
+      }
       lock (_sleeperLock)
       {
         foreach (Sleeper sleeper in _sleepers)
@@ -95,7 +99,7 @@ namespace Utilities.Time
     }
 
     /// <summary>
-    /// Blocks until StepTime covers the timeout or sees the handle set. A zero timeout still waits
+    /// Blocks until StepTime covers the timeout or sees the handle set, or until Dispose. A zero timeout still waits
     /// for the next step.
     /// </summary>
     internal override bool Sleep(int millisecondsTimeout,
@@ -147,6 +151,12 @@ namespace Utilities.Time
       public void Sleep()
       {
         _resetEvent.WaitOne(-1);
+      }
+
+      public void Cancel()
+      {
+        State = SleepState.Canceled;
+        _resetEvent.Set();
       }
 
       /// <summary>
