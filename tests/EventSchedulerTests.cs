@@ -26,7 +26,6 @@ namespace Utilities.Tests
     public void DisposeClock()
     {
       _scheduler.Dispose();
-      _clock.StepTime();
       _clock.Dispose();
     }
 

@@ -99,8 +99,8 @@ namespace Utilities.Time
     }
 
     /// <summary>
-    /// Blocks until StepTime covers the timeout or sees the handle set, or until Dispose. A zero timeout still waits
-    /// for the next step.
+    /// Blocks until StepTime covers the timeout or sees the handle set, or until Dispose. A zero
+    /// timeout still waits for the next step.
     /// </summary>
     internal override bool Sleep(int millisecondsTimeout,
                                  ManualResetEvent waitHandle)
