@@ -24,8 +24,7 @@ namespace Utilities.Time
         waitHandle.Reset();
         // True means the full timeout passed, and false means the handle was set. A disposed
         // handle counts as cancelled.
-        bool result = !waitHandle.WaitOne(millisecondsTimeout);
-        return result;
+        return !waitHandle.WaitOne(millisecondsTimeout);
       }
       catch (ObjectDisposedException)
       {
