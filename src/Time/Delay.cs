@@ -41,7 +41,7 @@ namespace Utilities.Time
                                               string.Format("timeout must be " +
                                                             "in range [{0} " +
                                                             "(infinite), {1}]",
-                                                            -1, int.MaxValue));
+                                                            Timeout.Infinite, int.MaxValue));
       }
       return Sleep((int)timeout.TotalMilliseconds, waitHandle);
     }

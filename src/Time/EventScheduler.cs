@@ -154,7 +154,7 @@ namespace Utilities.Time
                             Action action,
                             TimeSpan period,
                             DateTime startTime,
-                            byte count = 0)
+                            byte count = Infinite)
       {
         // Compared with UtcNow below, so a local start time is converted as SleepUntil does.
         startTime = startTime.ToUniversalTime();
@@ -173,7 +173,7 @@ namespace Utilities.Time
         _count = count;
         // For Infinite (0), _remaining starts at 1 and is never decremented, so the loop ends only
         // on Cancel.
-        _remaining = _count == 0 ? (byte)1 : _count;
+        _remaining = _count == Infinite ? (byte)1 : _count;
         Id = id;
         Methods.CreateBackgroundThread(() =>
                    {

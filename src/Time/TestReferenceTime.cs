@@ -150,7 +150,7 @@ namespace Utilities.Time
 
       public void Sleep()
       {
-        _resetEvent.WaitOne(-1);
+        _resetEvent.WaitOne(Timeout.Infinite);
       }
 
       public void Cancel()
