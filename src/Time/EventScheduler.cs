@@ -211,7 +211,8 @@ namespace Utilities.Time
                            break;
                          }
                        }
-                     } RaiseExpireEvent();
+                     }
+                     RaiseExpireEvent();
                    }, ThreadPriority.Normal).Start();
       }
 
