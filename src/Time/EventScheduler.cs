@@ -90,7 +90,6 @@ namespace Utilities.Time
              }
            });
         _events.Add(item);
-        id = item.Id;
       }
       return id;
     }
